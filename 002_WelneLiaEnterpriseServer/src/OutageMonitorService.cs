@@ -46,7 +46,7 @@ public sealed class OutageMonitorService : BackgroundService
                 {
                     // The token is passed on, so a stop during sending cancels the remaining
                     // notifications.
-                    await _alerts.NotifyOutageAsync(deviceId, hostname, displayName, stoppingToken).ConfigureAwait(false);
+                    await _alerts.NotifyOutageAsync(deviceId, displayName, $"{hostname}: kein Heartbeat seit über {outageTimeoutSeconds} Sekunden.", stoppingToken).ConfigureAwait(false);
                 }
 
                 if (raised.Count > 0)
