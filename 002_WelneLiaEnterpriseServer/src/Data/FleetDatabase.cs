@@ -449,6 +449,12 @@ public sealed class FleetDatabase : IDisposable
             var parameter = command.CreateParameter();
             parameter.ParameterName = name;
             parameter.Value = value ?? DBNull.Value;
+            if (parameter is OracleParameter { Value: string { Length: > 2000 } } large)
+            {
+                // Long text (snapshot JSON) goes into NCLOB columns, which a plain string bind cannot fill.
+                large.OracleDbType = OracleDbType.NClob;
+            }
+
             command.Parameters.Add(parameter);
         }
 
