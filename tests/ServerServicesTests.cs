@@ -73,11 +73,8 @@ public class ServerServicesTests
         var token = (await rotated.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("enrollmentToken").GetString();
         Assert.NotEqual("change-me", token);
 
-        var agent = server.NewClient();
-        Task<HttpResponseMessage> Register(string? t) => agent.PostAsJsonAsync("/api/devices/register",
-            new { deviceId = "dev-1", displayName = "PC 1", hostName = "pc1", enrollmentToken = t });
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Register("change-me")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Register(token)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.RegisterAsync("dev-1")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await server.RegisterAsync("dev-1", token!)).StatusCode);
 
         var hookPort = FreePort();
         using var hook = new HttpListener();
@@ -87,15 +84,8 @@ public class ServerServicesTests
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/alerts/settings", channels)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/alerts/thresholds", new { cpuLoadPercent = 50 })).StatusCode);
 
-        async Task Snapshot(double cpu)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/ingest/snapshot")
-            {
-                Content = JsonContent.Create(new { deviceId = "dev-1", displayName = "PC 1", quicklook = new { cpuLoad = cpu } })
-            };
-            request.Headers.Add("X-Enrollment-Token", token);
-            Assert.Equal(HttpStatusCode.OK, (await agent.SendAsync(request)).StatusCode);
-        }
+        async Task Snapshot(double cpu) => Assert.Equal(HttpStatusCode.OK,
+            (await server.IngestAsync(new { deviceId = "dev-1", displayName = "PC 1", quicklook = new { cpuLoad = cpu } }, token!)).StatusCode);
 
         async Task<JsonElement> NextHook()
         {

@@ -18,13 +18,7 @@ public class SetupTests
     {
         try
         {
-            var repo = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(repo.FullName, "WelneLiaEnterprise.sln")))
-            {
-                repo = repo.Parent ?? throw new InvalidOperationException("No solution folder.");
-            }
-
-            var exe = Path.Combine(repo.FullName, "003_WelneLiaEnterpriseSetup", "bin", "Debug",
+            var exe = Path.Combine(TestServer.RepoRoot, "003_WelneLiaEnterpriseSetup", "bin", "Debug",
                 "net48", "WelneLiaEnterpriseSetup.exe");
             File.Copy(exe, Path.Combine(_dir, "Setup.exe"));
             using (var zip = ZipFile.Open(Path.Combine(_dir, "enterprise-payload.zip"),
