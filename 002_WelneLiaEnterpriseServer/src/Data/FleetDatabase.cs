@@ -129,7 +129,7 @@ public sealed class FleetDatabase : IDisposable
             var args = new (string, object?)[] { ("id", registration.DeviceId), ("name", registration.DisplayName), ("host", registration.HostName) };
             if (Execute("UPDATE devices SET display_name = @name, host_name = @host WHERE device_id = @id", args) == 0)
             {
-                Execute("INSERT INTO devices (device_id, display_name, host_name, online, registered_utc) VALUES (@id, @name, @host, 0, @now)",
+                Execute("INSERT INTO devices (device_id, display_name, host_name, is_online, registered_utc) VALUES (@id, @name, @host, 0, @now)",
                     [.. args, ("now", Iso(DateTimeOffset.UtcNow))]);
             }
         }
@@ -173,7 +173,7 @@ public sealed class FleetDatabase : IDisposable
             return InTransaction(() =>
             {
                 var q = snapshot.Quicklook ?? new QuicklookMetrics();
-                if (Execute("UPDATE devices SET online = 1, last_seen_utc = @now, overall_severity = @sev, snapshot_json = @json WHERE device_id = @id",
+                if (Execute("UPDATE devices SET is_online = 1, last_seen_utc = @now, overall_severity = @sev, snapshot_json = @json WHERE device_id = @id",
                         now, ("sev", (int)snapshot.OverallSeverity), ("json", JsonSerializer.Serialize(snapshot, Json)), id) == 0)
                 {
                     return false;
@@ -190,7 +190,7 @@ public sealed class FleetDatabase : IDisposable
                 var current = (snapshot.Alerts ?? []).DistinctBy(a => a.Id ?? string.Empty).ToList();
                 foreach (var gone in open.Where(o => current.All(a => (a.Id ?? string.Empty) != o.Key)))
                 {
-                    Execute("UPDATE alert_states SET resolved_utc = @now WHERE id = @row", now, ("row", gone.Row));
+                    Execute("UPDATE alert_states SET resolved_utc = @now WHERE id = @rid", now, ("rid", gone.Row));
                 }
 
                 foreach (var alert in current.Where(a => open.All(o => o.Key != (a.Id ?? string.Empty))))
@@ -211,14 +211,14 @@ public sealed class FleetDatabase : IDisposable
     {
         lock (_gate)
         {
-            var stale = Query("SELECT device_id, host_name, display_name FROM devices WHERE online = 1 AND last_seen_utc < @cutoff",
+            var stale = Query("SELECT device_id, host_name, display_name FROM devices WHERE is_online = 1 AND last_seen_utc < @cutoff",
                 r => (Text(r, 0)!, Text(r, 1) ?? string.Empty, Text(r, 2) ?? string.Empty),
                 ("cutoff", Iso(DateTimeOffset.UtcNow - timeout)));
             InTransaction(() =>
             {
                 foreach (var (deviceId, _, _) in stale)
                 {
-                    Execute("UPDATE devices SET online = 0 WHERE device_id = @id", ("id", deviceId));
+                    Execute("UPDATE devices SET is_online = 0 WHERE device_id = @id", ("id", deviceId));
                     InsertAlertState(deviceId, "outage", OutageKind, Severity.Critical, "Gerät offline",
                         $"Kein Heartbeat seit mehr als {timeout.TotalSeconds:0} Sekunden.");
                 }
@@ -262,7 +262,7 @@ public sealed class FleetDatabase : IDisposable
     {
         lock (_gate)
         {
-            var devices = Query("SELECT device_id, display_name, host_name, site, group_name, tags, online, last_seen_utc, overall_severity, snapshot_json FROM devices ORDER BY display_name, device_id",
+            var devices = Query("SELECT device_id, display_name, host_name, site, group_name, tags, is_online, last_seen_utc, overall_severity, snapshot_json FROM devices ORDER BY display_name, device_id",
                 r => new DeviceOverview(
                     Text(r, 0)!, Text(r, 1) ?? string.Empty, Text(r, 2) ?? string.Empty, Text(r, 3), Text(r, 4), Text(r, 5),
                     Long(r, 6) == 1, Time(r, 7), (Severity)Long(r, 8),
@@ -289,8 +289,8 @@ public sealed class FleetDatabase : IDisposable
         List<(string? Kind, long Severity, DateTimeOffset? Raised, DateTimeOffset? Resolved)> rows;
         lock (_gate)
         {
-            rows = Query("SELECT kind, severity, raised_utc, resolved_utc FROM alert_states WHERE raised_utc >= @start OR resolved_utc >= @start",
-                r => (Text(r, 0), Long(r, 1), Time(r, 2), Time(r, 3)), ("start", Iso(start)));
+            rows = Query("SELECT kind, severity, raised_utc, resolved_utc FROM alert_states WHERE raised_utc >= @since OR resolved_utc >= @since",
+                r => (Text(r, 0), Long(r, 1), Time(r, 2), Time(r, 3)), ("since", Iso(start)));
         }
 
         FleetTrendPoint? At(DateTimeOffset? time) =>
@@ -370,8 +370,8 @@ public sealed class FleetDatabase : IDisposable
     }
 
     private void InsertAlertState(string deviceId, string? key, string kind, Severity severity, string? title, string? message) =>
-        Execute("INSERT INTO alert_states (id, device_id, alert_key, kind, severity, title, message, raised_utc) VALUES (@row, @id, @key, @kind, @sev, @title, @msg, @now)",
-            ("row", Guid.NewGuid().ToString("N")), ("id", deviceId), ("key", key ?? string.Empty), ("kind", kind),
+        Execute("INSERT INTO alert_states (id, device_id, alert_key, kind, severity, title, message, raised_utc) VALUES (@rid, @id, @key, @kind, @sev, @title, @msg, @now)",
+            ("rid", Guid.NewGuid().ToString("N")), ("id", deviceId), ("key", key ?? string.Empty), ("kind", kind),
             ("sev", (int)severity), ("title", title), ("msg", message), ("now", Iso(DateTimeOffset.UtcNow)));
 
     /// <summary>Creates each table, with its index, when it is missing; column types follow the provider.</summary>
@@ -392,7 +392,7 @@ public sealed class FleetDatabase : IDisposable
         var tables = new (string Name, string Columns, string? Index)[]
         {
             ("settings", $"setting_key {key} NOT NULL PRIMARY KEY, setting_value {text}", null),
-            ("devices", $"device_id {key} NOT NULL PRIMARY KEY, display_name {key}, host_name {key}, site {key}, group_name {key}, tags {key}, online {integer} NOT NULL, last_seen_utc {key}, registered_utc {key}, overall_severity {integer}, snapshot_json {text}", null),
+            ("devices", $"device_id {key} NOT NULL PRIMARY KEY, display_name {key}, host_name {key}, site {key}, group_name {key}, tags {key}, is_online {integer} NOT NULL, last_seen_utc {key}, registered_utc {key}, overall_severity {integer}, snapshot_json {text}", null),
             ("history", $"device_id {key} NOT NULL, recorded_utc {key} NOT NULL, cpu_load {real}, memory_load {real}, cpu_temp_celsius {real}, worst_disk_used_percent {real}, max_ssd_wear_percent {real}, overall_severity {integer}", "device_id, recorded_utc"),
             ("alert_states", $"id {key} NOT NULL PRIMARY KEY, device_id {key} NOT NULL, alert_key {key}, kind {key} NOT NULL, severity {integer} NOT NULL, title {key}, message {text}, raised_utc {key} NOT NULL, resolved_utc {key}", "device_id, resolved_utc")
         };

@@ -250,7 +250,7 @@ public sealed class EnterpriseSqlAdminService
         return rows;
     }
 
-    /// <summary>A command with the table name as parameter @t (:t on Oracle, which also reads LONG columns whole).</summary>
+    /// <summary>A command with the table name, when given, as parameter @t (:t on Oracle, which also reads LONG columns whole).</summary>
     private static DbCommand Prepare(DbConnection c, string sql, string? table)
     {
         var command = c.CreateCommand();
@@ -258,7 +258,10 @@ public sealed class EnterpriseSqlAdminService
         {
             oracle.BindByName = true;
             oracle.InitialLONGFetchSize = -1;
-            sql = sql.Replace("@t", ":t");
+            if (table is not null)
+            {
+                sql = sql.Replace("@t", ":t");
+            }
         }
 
         command.CommandText = sql;
