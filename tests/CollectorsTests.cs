@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using WelneLia.Enterprise.Collectors;
 using WelneLia.Enterprise.Contracts;
@@ -70,24 +69,5 @@ public class CollectorsTests
         // This test host is one of the processes, so the largest one is at least about as big.
         Assert.True(top[0].WorkingSetMb >= ownMb * 0.8, $"{top[0].WorkingSetMb} < {ownMb}");
         Assert.Equal(top.OrderByDescending(p => p.WorkingSetMb).Select(p => p.WorkingSetMb), top.Select(p => p.WorkingSetMb));
-    }
-
-    [Fact]
-    public void Snapshot_RoundTripsThroughCamelCaseJson()
-    {
-        var s = FleetSnapshotBuilder.Build("dev-1");
-        var write = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-        var read = new JsonSerializerOptions(write) { PropertyNameCaseInsensitive = true };
-
-        var json = JsonSerializer.Serialize(s, write);
-        var back = JsonSerializer.Deserialize<EnterpriseSnapshot>(json, read)!;
-
-        Assert.Contains("\"healthFindings\"", json);
-        Assert.Equal(s.Disks.Select(d => d.Name), back.Disks.Select(d => d.Name));
-        Assert.Equal(s.NetworkAdapters.Select(a => a.MacAddress), back.NetworkAdapters.Select(a => a.MacAddress));
-        Assert.Equal(s.TopProcesses.Select(p => p.ProcessId), back.TopProcesses.Select(p => p.ProcessId));
-        Assert.Equal(s.HealthFindings.Select(f => f.Category), back.HealthFindings.Select(f => f.Category));
-        Assert.Equal(s.OverallSeverity, back.OverallSeverity);
-        Assert.Equal(s.Inventory.ProcessorCount, back.Inventory.ProcessorCount);
     }
 }

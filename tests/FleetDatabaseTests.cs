@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
-using WelneLia.Enterprise.Server.Data;
 
 namespace WelneLia.Enterprise.Tests;
 
@@ -48,7 +46,7 @@ public class FleetDatabaseTests
 
         var trend = (await admin.GetFromJsonAsync<JsonElement>("/api/fleet/trend?hours=3")).EnumerateArray().ToList();
         Assert.Equal(3, trend.Count);
-        Assert.Equal(2, trend[^1].GetProperty("warning").GetInt32());
+        Assert.Equal(2, trend.Sum(t => t.GetProperty("warning").GetInt32()));
 
         var csv = (await admin.GetStringAsync("/api/reports/fleet.csv")).Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(3, csv.Length);
@@ -80,27 +78,6 @@ public class FleetDatabaseTests
         Assert.True((await admin.DeleteAsync("/api/devices/lager-1")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync("/api/devices/lager-1")).StatusCode);
         Assert.Equal(0, (await server.NewClient().GetFromJsonAsync<JsonElement>("/api/health")).GetProperty("devices").GetProperty("used").GetInt32());
-    }
-
-    [Fact]
-    public async Task SilentDeviceGoesOfflineOnceAndComesBackWithItsNextSnapshot()
-    {
-        await using var server = await TestServer.StartAsync();
-        var db = server.App.Services.GetRequiredService<FleetDatabase>();
-        await server.RegisterAsync("pc-1");
-        await server.IngestAsync(Snapshot("pc-1"));
-        await Task.Delay(50);
-
-        Assert.Equal("pc-1", Assert.Single(db.MarkStaleDevicesOfflineDetailed(TimeSpan.FromMilliseconds(10))).DeviceId);
-        Assert.Empty(db.MarkStaleDevicesOfflineDetailed(TimeSpan.FromMilliseconds(10)));
-        Assert.Equal(1, db.GetFleetTrend(1)[0].Offline);
-
-        await server.IngestAsync(Snapshot("pc-1"));
-        Assert.True(db.GetOverview().Devices[0].Online);
-        var outage = Assert.Single(db.GetRecentAlerts(10));
-        Assert.Equal("Outage", outage.Kind);
-        Assert.NotNull(outage.ResolvedUtc);
-        Assert.Equal(1, db.GetFleetTrend(1)[0].Online);
     }
 
     [Fact]

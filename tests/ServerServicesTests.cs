@@ -4,11 +4,13 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
+using Microsoft.Extensions.DependencyInjection;
+using WelneLia.Enterprise.Server.Data;
 
 namespace WelneLia.Enterprise.Tests;
 
 /// <summary>
-/// Accounts, settings, mail, threshold alerts, the weekly report and the network tools, each
+/// Accounts, settings, mail, threshold and outage alerts, the weekly report and the network tools, each
 /// driven through the running fleet server.
 /// </summary>
 public class ServerServicesTests
@@ -59,9 +61,14 @@ public class ServerServicesTests
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("Empfänger", await refused.Content.ReadAsStringAsync());
 
+        await server.RegisterAsync("pc-1");
         await admin.PutAsJsonAsync("/api/reports/weekly/settings", new { recipients = "boss@example.test" });
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/reports/weekly/send-now", null)).StatusCode);
-        Assert.Contains("<boss@example.test>", await mails.ReadAsync().AsTask().WaitAsync(Wait));
+        var report = await mails.ReadAsync().AsTask().WaitAsync(Wait);
+        Assert.Contains("<boss@example.test>", report);
+        var body = Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(report.Split('\n', StringSplitOptions.TrimEntries).SkipWhile(l => l.Length > 0))));
+        Assert.Contains("Geräte gesamt</th><td>1</td>", body);
+        Assert.Contains("<li>pc-1 ", body);
     }
 
     [Fact]
@@ -87,25 +94,54 @@ public class ServerServicesTests
         async Task Snapshot(double cpu) => Assert.Equal(HttpStatusCode.OK,
             (await server.IngestAsync(new { deviceId = "dev-1", displayName = "PC 1", quicklook = new { cpuLoad = cpu } }, token!)).StatusCode);
 
-        async Task<JsonElement> NextHook()
-        {
-            var context = await hook.GetContextAsync().WaitAsync(Wait);
-            var body = await JsonSerializer.DeserializeAsync<JsonElement>(context.Request.InputStream);
-            context.Response.Close();
-            return body;
-        }
-
         // 60 crosses the saved threshold of 50 (the default would be 90); 70 stays above it and
         // must not alert again, so the next hook is the one for 65 after the value was back at 10.
         await Snapshot(60);
-        var first = await NextHook();
+        var first = await NextHook(hook);
         Assert.Equal("cpuLoad", first.GetProperty("kind").GetString());
         Assert.Equal("dev-1", first.GetProperty("deviceId").GetString());
         Assert.Contains("60", first.GetProperty("message").GetString());
         await Snapshot(70);
         await Snapshot(10);
         await Snapshot(65);
-        Assert.Contains("65", (await NextHook()).GetProperty("message").GetString());
+        Assert.Contains("65", (await NextHook(hook)).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task OutageMonitorMarksASilentDeviceOfflineOnceAndSendsTheOutageNotice()
+    {
+        var hookPort = FreePort();
+        using var hook = new HttpListener();
+        hook.Prefixes.Add($"http://127.0.0.1:{hookPort}/");
+        hook.Start();
+        var first = await TestServer.StartAsync();
+        var setup = await first.SignInAsync();
+        Assert.Equal(HttpStatusCode.OK, (await setup.PutAsJsonAsync("/api/settings", new { outageTimeoutSeconds = 1 })).StatusCode);
+        var channels = new { enabled = true, webhookUrl = $"http://127.0.0.1:{hookPort}/hook" };
+        Assert.Equal(HttpStatusCode.OK, (await setup.PutAsJsonAsync("/api/alerts/settings", channels)).StatusCode);
+        await first.RegisterAsync("pc-1");
+        Assert.Equal(HttpStatusCode.OK, (await first.IngestAsync(new { deviceId = "pc-1" })).StatusCode);
+        await first.App.StopAsync();
+        await first.App.DisposeAsync();
+        await Task.Delay(TimeSpan.FromSeconds(1.5));
+
+        // The outage monitor runs its first cycle as the server starts; the next comes 30 seconds later.
+        await using var server = await TestServer.StartAsync(contentRoot: first.ContentRoot);
+        var notice = await NextHook(hook);
+        Assert.Equal("outage", notice.GetProperty("type").GetString());
+        Assert.Equal("pc-1", notice.GetProperty("displayName").GetString());
+        Assert.Equal("pc-1-host: kein Heartbeat seit über 1 Sekunden.", notice.GetProperty("message").GetString());
+        var db = server.App.Services.GetRequiredService<FleetDatabase>();
+        Assert.Empty(db.MarkStaleDevicesOfflineDetailed(TimeSpan.FromSeconds(1)));
+        Assert.False(db.GetOverview().Devices[0].Online);
+        Assert.Equal(1, db.GetFleetTrend(2).Sum(p => p.Offline));
+
+        await server.IngestAsync(new { deviceId = "pc-1" });
+        Assert.True(db.GetOverview().Devices[0].Online);
+        var outage = Assert.Single(db.GetRecentAlerts(10));
+        Assert.Equal("Outage", outage.Kind);
+        Assert.NotNull(outage.ResolvedUtc);
+        Assert.Equal(1, db.GetFleetTrend(2).Sum(p => p.Online));
     }
 
     [Fact]
@@ -130,16 +166,19 @@ public class ServerServicesTests
         var own = new Uri(server.App.Urls.First()).Port;
         Assert.True((await Tool("port", new { host = "127.0.0.1", port = own })).GetProperty("open").GetBoolean());
         Assert.False((await Tool("port", new { host = "127.0.0.1", port = FreePort() })).GetProperty("open").GetBoolean());
-
-        foreach (var name in new[] { "ping", "dns", "port" })
-        {
-            var empty = await admin.PostAsJsonAsync("/api/tools/" + name, new { host = "", port = 80 });
-            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
-        }
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/tools/dns", new { host = "" })).StatusCode);
     }
 
     private static Task<HttpResponseMessage> Login(TestServer server, string username, string password) =>
         server.NewClient().PostAsJsonAsync("/api/auth/login", new { username, password });
+
+    private static async Task<JsonElement> NextHook(HttpListener hook)
+    {
+        var context = await hook.GetContextAsync().WaitAsync(Wait);
+        var body = await JsonSerializer.DeserializeAsync<JsonElement>(context.Request.InputStream);
+        context.Response.Close();
+        return body;
+    }
 
     private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 

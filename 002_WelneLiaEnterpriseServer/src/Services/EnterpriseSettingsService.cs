@@ -83,12 +83,11 @@ public sealed class EnterpriseSettingsService
         }
     }
 
-    /// <summary>A stored value of zero or less falls back to the default of 180 seconds.</summary>
     public int GetOutageTimeoutSeconds()
     {
         lock (_gate)
         {
-            return _settings.OutageTimeoutSeconds > 0 ? _settings.OutageTimeoutSeconds : 180;
+            return _settings.OutageTimeoutSeconds;
         }
     }
 

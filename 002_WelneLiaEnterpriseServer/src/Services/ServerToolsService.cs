@@ -14,22 +14,21 @@ public sealed record ToolDnsResult(string Host, IReadOnlyList<string> Addresses)
 public sealed record ToolPortResult(string Host, int Port, bool Open, long ElapsedMs);
 
 /// <summary>
-/// Network checks run from the server: ICMP ping, DNS lookup and a TCP port probe. A blank host or
-/// an invalid port throws <see cref="ArgumentException"/>.
+/// Network checks run from the server: ICMP ping, DNS lookup and a TCP port probe. A blank host
+/// throws <see cref="ArgumentException"/>.
 /// </summary>
 public static class ServerToolsService
 {
-    private const int MaxPings = 10;
     private static readonly TimeSpan PingTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
 
-    /// <summary>Sends <paramref name="count"/> pings, at least 1 and at most 10.</summary>
+    /// <summary>Sends <paramref name="count"/> pings.</summary>
     public static async Task<ToolPingResult> PingAsync(string? host, int count, CancellationToken ct)
     {
         var target = RequireHost(host);
         var replies = new List<ToolPingReply>();
         using var ping = new Ping();
-        for (var i = 0; i < Math.Clamp(count, 1, MaxPings); i++)
+        for (var i = 0; i < count; i++)
         {
             PingReply reply;
             try
@@ -59,10 +58,6 @@ public static class ServerToolsService
     public static async Task<ToolPortResult> PortCheckAsync(string? host, int port, CancellationToken ct)
     {
         var target = RequireHost(host);
-        if (port is < 1 or > 65535)
-        {
-            throw new ArgumentException("Der Port muss zwischen 1 und 65535 liegen.");
-        }
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(ConnectTimeout);

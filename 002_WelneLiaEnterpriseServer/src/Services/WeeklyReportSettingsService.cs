@@ -39,18 +39,11 @@ public sealed class WeeklyReportSettingsService
         }
     }
 
-    /// <summary>
-    /// Recipients are trimmed, an hour outside 0–23 is clamped into that range and an unknown
-    /// weekday becomes Monday.
-    /// </summary>
     public WeeklyReportSettings Save(WeeklyReportSettings settings)
     {
         lock (_gate)
         {
             var copy = Clone(settings);
-            copy.Recipients = copy.Recipients?.Trim();
-            copy.Hour = Math.Clamp(copy.Hour, 0, 23);
-            copy.Weekday = Enum.IsDefined(copy.Weekday) ? copy.Weekday : DayOfWeek.Monday;
             _db.SaveSettingJson(SettingKey, copy);
             _settings = copy;
             return Clone(copy);
