@@ -1,3 +1,5 @@
+using System.IO.Compression;
+
 namespace WelneLia.Enterprise.Setup;
 
 /// <summary>
@@ -45,12 +47,7 @@ internal static class ZipFile
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // FileMode.Create truncates an existing file, so the replacement works the same on
-            // .NET Framework and Mono; CreateNew makes an existing file an IOException.
-            using var input = entry.Open();
-            using var output = new FileStream(
-                path, overwriteFiles ? FileMode.Create : FileMode.CreateNew, FileAccess.Write);
-            input.CopyTo(output);
+            entry.ExtractToFile(path, overwriteFiles);
         }
     }
 }
