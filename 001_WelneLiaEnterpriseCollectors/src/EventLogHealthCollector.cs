@@ -149,9 +149,9 @@ public static class EventLogHealthCollector
             };
             using var reader = new EventLogReader(eventQuery);
             var read = 0;
-            // The read < max test stops before another record is turned into an entry, so at most
-            // max entries are added per call.
-            for (var ev = reader.ReadEvent(); ev != null && read < max; ev = reader.ReadEvent())
+            // The read < max test stops before another record is read, so at most max entries are
+            // added per call and no record is left undisposed.
+            while (read < max && reader.ReadEvent() is { } ev)
             {
                 using (ev)
                 {
@@ -189,7 +189,7 @@ public static class EventLogHealthCollector
             using var reader = new EventLogReader(eventQuery);
             var count = 0;
             // Every record is disposed as soon as it is counted to release its native handle.
-            for (var ev = reader.ReadEvent(); ev != null && count < 500; ev = reader.ReadEvent())
+            while (count < 500 && reader.ReadEvent() is { } ev)
             {
                 using (ev) count++;
             }

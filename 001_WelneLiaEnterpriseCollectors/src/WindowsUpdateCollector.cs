@@ -84,10 +84,8 @@ public static class WindowsUpdateCollector
             object? value = results?.GetValue("LastSuccessTime");
             if (value is string text && DateTime.TryParse(text, out DateTime parsed))
             {
-                // The stored time is treated as local machine time before conversion, so with
-                // UTC+2 a parsed 10:00 becomes 08:00 UTC.
-                DateTimeOffset localOffset = new DateTimeOffset(DateTime.SpecifyKind(parsed, DateTimeKind.Local));
-                return localOffset.ToUniversalTime();
+                // Windows Update stores this time in UTC, so it is taken as UTC without conversion.
+                return new DateTimeOffset(DateTime.SpecifyKind(parsed, DateTimeKind.Utc));
             }
         }
         catch
