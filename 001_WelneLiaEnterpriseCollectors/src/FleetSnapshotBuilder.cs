@@ -116,15 +116,14 @@ public static class FleetSnapshotBuilder
             });
         }
 
-        // Fires on 20 or more pending updates or on a required reboot. Both branches of the
-        // severity expression give Warning, and no alert is raised, so this finding does not add
-        // to ActiveAlerts.
+        // Fires on 20 or more pending updates or on a required reboot. The finding is a Warning
+        // either way, and no alert is raised, so it does not add to ActiveAlerts.
         if (update.PendingCount >= 20 || update.RebootRequired)
         {
             var f = new HealthFinding
             {
                 Category = "WindowsUpdate",
-                Severity = update.RebootRequired ? Severity.Warning : Severity.Warning,
+                Severity = Severity.Warning,
                 Headline = update.RebootRequired ? "Neustart für Windows Update erforderlich" : $"{update.PendingCount} ausstehende Windows Updates",
                 Detail = update.StatusText,
                 MetricText = update.PendingCount.ToString(),

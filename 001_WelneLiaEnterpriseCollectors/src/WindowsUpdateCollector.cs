@@ -1,5 +1,3 @@
-using System;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using WelneLia.Enterprise.Contracts;
 namespace WelneLia.Enterprise.Collectors;
@@ -13,7 +11,7 @@ public static class WindowsUpdateCollector
     {
         // Reboot and last-success come from the registry and are filled before the COM search, so
         // they are reported even when the search fails.
-        WindowsUpdateMetrics metrics = new WindowsUpdateMetrics
+        var metrics = new WindowsUpdateMetrics
         {
             RebootRequired = IsRebootRequired(),
             LastSuccessUtc = TryReadLastSuccessUtc()
@@ -47,10 +45,6 @@ public static class WindowsUpdateCollector
             metrics.StatusText = count == 0
                 ? "Keine ausstehenden Updates"
                 : $"{count} ausstehende Updates";
-        }
-        catch (COMException exception)
-        {
-            metrics.StatusText = "Update-Suche fehlgeschlagen: " + exception.Message;
         }
         catch (Exception exception)
         {
