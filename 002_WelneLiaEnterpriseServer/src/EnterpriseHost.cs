@@ -49,7 +49,7 @@ public static class EnterpriseHost
         builder.Services.AddHostedService(sp => sp.GetRequiredService<WeeklyReportHostedService>());
 
         builder.Services
-            .AddAuthentication("Cookies")
+            .AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
             .AddCookie(options =>
             {
                 options.Cookie.Name = "sp_enterprise_session";
@@ -271,10 +271,8 @@ public static class EnterpriseHost
                 return Results.BadRequest(new { error = "Benutzername und Passwort erforderlich." });
 
             // The directory is tried first. The settings admin account is the fallback and always
-            // gets the Administrator role. When the directory succeeds, its out value replaces the
-            // initial role.
-            var role = "Administrator";
-            var ok = users.TryAuthenticate(body.Username, body.Password, out role);
+            // gets the Administrator role.
+            var ok = users.TryAuthenticate(body.Username, body.Password, out var role);
             if (!ok && settings.ValidateAdmin(body.Username, body.Password))
             {
                 ok = true;
@@ -286,13 +284,13 @@ public static class EnterpriseHost
 
             // The name claim is trimmed, so " alice" and "alice" produce the same identity.
             // Authentication itself receives the untrimmed value.
-            var claims = new List<System.Security.Claims.Claim>
+            var claims = new List<Claim>
             {
-                new(System.Security.Claims.ClaimTypes.Name, body.Username.Trim()),
-                new(System.Security.Claims.ClaimTypes.Role, role)
+                new(ClaimTypes.Name, body.Username.Trim()),
+                new(ClaimTypes.Role, role)
             };
-            var identity = new System.Security.Claims.ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
-            var principal = new System.Security.Claims.ClaimsPrincipal(identity);
+            var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
+            var principal = new ClaimsPrincipal(identity);
 
             // ExpiresUtc is set explicitly, so the ticket lifetime is 14 days with RememberMe and
             // 12 hours without. IsPersistent decides whether the cookie survives a browser
@@ -334,7 +332,7 @@ public static class EnterpriseHost
             return Results.Json(new
             {
                 username = http.User.Identity.Name ?? s.AdminUsername,
-                role = http.User.FindFirstValue(System.Security.Claims.ClaimTypes.Role) ?? "Administrator",
+                role = http.User.FindFirstValue(ClaimTypes.Role) ?? "Administrator",
                 organizationName = s.OrganizationName,
                 uiRefreshSeconds = s.UiRefreshSeconds,
                 license = license.GetState()
@@ -683,7 +681,7 @@ public static class EnterpriseHost
             return ok ? Results.Ok(new { ok = true, message }) : Results.BadRequest(new { error = message });
         }).RequireAuthorization("AdminOnly");
 
-        app.MapGet("/api/settings/database", (IHostEnvironment env, Microsoft.Extensions.Configuration.IConfiguration config, EnterpriseLicenseService license) =>
+        app.MapGet("/api/settings/database", (IHostEnvironment env, IConfiguration config, EnterpriseLicenseService license) =>
         {
             // Connection strings are returned as stored. This endpoint is limited to
             // administrators.

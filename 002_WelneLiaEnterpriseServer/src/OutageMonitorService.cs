@@ -1,4 +1,5 @@
 using WelneLia.Enterprise.Server.Data;
+using WelneLia.Enterprise.Server.Services;
 
 namespace WelneLia.Enterprise.Server;
 
@@ -9,14 +10,14 @@ namespace WelneLia.Enterprise.Server;
 public sealed class OutageMonitorService : BackgroundService
 {
     private readonly FleetDatabase _db;
-    private readonly WelneLia.Enterprise.Server.Services.EnterpriseSettingsService _settings;
-    private readonly WelneLia.Enterprise.Server.Services.AlertNotificationService _alerts;
+    private readonly EnterpriseSettingsService _settings;
+    private readonly AlertNotificationService _alerts;
     private readonly ILogger<OutageMonitorService> _logger;
 
     public OutageMonitorService(
         FleetDatabase db,
-        WelneLia.Enterprise.Server.Services.EnterpriseSettingsService settings,
-        WelneLia.Enterprise.Server.Services.AlertNotificationService alerts,
+        EnterpriseSettingsService settings,
+        AlertNotificationService alerts,
         ILogger<OutageMonitorService> logger)
     {
         _db = db;

@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
 using WelneLia.Enterprise.Contracts;
 using WelneLia.Enterprise.Server.Data;
 
@@ -29,7 +33,7 @@ public sealed class AlertNotificationService
     private readonly EnterpriseMailService _mail;
     private readonly ILogger<AlertNotificationService> _logger;
     private AlertChannelSettings _settings;
-private readonly object _gate = new();
+    private readonly object _gate = new();
 
     public AlertNotificationService(
         FleetDatabase db,
@@ -104,8 +108,8 @@ private readonly object _gate = new();
         await PostWebhookAsync(s, payload, ct).ConfigureAwait(false);
         await SendEmailAsync(
             s,
-            subject: $"WelneLia – Ausfallwarnung",
-            html: $"<p><strong>{System.Net.WebUtility.HtmlEncode(displayName)}</strong> ist nicht erreichbar.</p><p>{System.Net.WebUtility.HtmlEncode(message)}</p>",
+            subject: "WelneLia – Ausfallwarnung",
+            html: $"<p><strong>{WebUtility.HtmlEncode(displayName)}</strong> ist nicht erreichbar.</p><p>{WebUtility.HtmlEncode(message)}</p>",
             ct).ConfigureAwait(false);
     }
 
@@ -144,7 +148,7 @@ private readonly object _gate = new();
         await SendEmailAsync(
             s,
             subject: $"WelneLia – Schwellwert {kind}",
-            html: $"<p><strong>{System.Net.WebUtility.HtmlEncode(displayName)}</strong>: {System.Net.WebUtility.HtmlEncode(message)}</p>",
+            html: $"<p><strong>{WebUtility.HtmlEncode(displayName)}</strong>: {WebUtility.HtmlEncode(message)}</p>",
             ct).ConfigureAwait(false);
     }
 
@@ -187,11 +191,11 @@ private readonly object _gate = new();
 
         var lines = string.Join(
             string.Empty,
-            snapshot.Alerts.Take(5).Select(a => $"<li><strong>{System.Net.WebUtility.HtmlEncode(a.Title)}</strong> — {System.Net.WebUtility.HtmlEncode(a.Message)}</li>"));
+            snapshot.Alerts.Take(5).Select(a => $"<li><strong>{WebUtility.HtmlEncode(a.Title)}</strong> — {WebUtility.HtmlEncode(a.Message)}</li>"));
         await SendEmailAsync(
             s,
             subject: "WelneLia – Kritischer Zustand",
-            html: $"<p><strong>{System.Net.WebUtility.HtmlEncode(snapshot.DisplayName)}</strong> meldet kritischen Zustand.</p><ul>{lines}</ul>",
+            html: $"<p><strong>{WebUtility.HtmlEncode(snapshot.DisplayName)}</strong> meldet kritischen Zustand.</p><ul>{lines}</ul>",
             ct).ConfigureAwait(false);
     }
 
@@ -232,9 +236,9 @@ private readonly object _gate = new();
         try
         {
             var http = _httpClientFactory.CreateClient("enterprise-alerts");
-            var json = System.Text.Json.JsonSerializer.Serialize(payload);
-            using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+            var json = JsonSerializer.Serialize(payload);
+            using var content = new StringContent(json, Encoding.UTF8, "application/json");
+            content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             using var response = await http.PostAsync(s.WebhookUrl, content, ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
